@@ -1,0 +1,250 @@
+// Stand-in for the phone: starts the app as MAUI's platform layer would, and shows, taps and types
+// on its pages the way a person does. No logic of the app is repeated here.
+using System.Reflection;
+using System.Text;
+using Microsoft.Maui.Controls.Shapes;
+
+namespace BelvaRo.Host;
+
+public sealed class HeadlessApp
+{
+    public MauiApp MauiApp { get; }
+    public Application App { get; }
+    public Window Window { get; }
+    public Shell Shell => (Shell)Window.Page!;
+
+    private HeadlessApp(MauiApp mauiApp, Application app, Window window)
+    {
+        MauiApp = mauiApp;
+        App = app;
+        Window = window;
+    }
+
+    /// <summary>Builds the app, opens its window, and shows the first tab.</summary>
+    public static HeadlessApp Start() => Platform.Ui.Run(() =>
+    {
+        var mauiApp = MauiProgram.CreateMauiApp();
+        var app = (Application)mauiApp.Services.GetRequiredService<IApplication>();
+        var window = (Window)((IApplication)app).CreateWindow(null);
+        window.Handler = new WindowHandler(new MauiContext(mauiApp.Services));
+        ((IWindow)window).Created();
+        ((IWindow)window).Activated();
+        var host = new HeadlessApp(mauiApp, app, window);
+        host.ShowCurrentTab();
+        return host;
+    });
+
+    public Page CurrentPage => Platform.Ui.Run(() => Shell.CurrentPage);
+
+    // ── Commands ──────────────────────────────────────────────────────────────
+
+    /// <summary>Runs one command line; false for an unknown command.</summary>
+    public bool Execute(string line)
+    {
+        var parts = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length == 0) return true;
+        var arg = line.Trim().Length > parts[0].Length ? line.Trim()[parts[0].Length..].Trim() : "";
+        switch (parts[0])
+        {
+            case "tab": Tab(arg); break;
+            case "tap": Tap(arg); break;
+            case "type": Type(parts.Length > 1 ? parts[1] : "", parts.Length > 2 ? parts[2] : ""); break;
+            case "search": Search(); break;
+            case "back": Back(); break;
+            case "sleep": Sleep(); break;
+            case "resume": Resume(); break;
+            case "show": break;
+            default: return false;
+        }
+        WaitIdle();
+        return true;
+    }
+
+    public void Tab(string route) => Platform.Ui.Run(() =>
+    {
+        _ = Shell.GoToAsync("//" + route);
+        ShowCurrentTab();
+        return 0;
+    });
+
+    public void Tap(string target) => Platform.Ui.Run(() =>
+    {
+        var element = Find(target) ?? throw new ArgumentException($"nothing visible is called '{target}'");
+        if (element is Button button)
+        {
+            ((IButtonController)button).SendClicked();
+            return 0;
+        }
+        var (owner, tap) = FindTap(element);
+        typeof(TapGestureRecognizer)
+            .GetMethod("SendTapped", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(tap, new object?[] { owner, null });
+        return 0;
+    });
+
+    public void Type(string name, string text) => Platform.Ui.Run(() =>
+    {
+        var input = Find(name) as InputView ?? throw new ArgumentException($"no Entry or SearchBar '{name}'");
+        input.Text = text;
+        return 0;
+    });
+
+    public void Search() => Platform.Ui.Run(() =>
+    {
+        var bar = Visible(CurrentPage).OfType<SearchBar>().FirstOrDefault()
+                  ?? throw new InvalidOperationException("no search bar is shown");
+        ((ISearchBarController)bar).OnSearchButtonPressed();
+        return 0;
+    });
+
+    public void Back() => Platform.Ui.Run(() =>
+    {
+        _ = Shell.Navigation.PopAsync();
+        return 0;
+    });
+
+    public void Sleep() => Platform.Ui.Run(() =>
+    {
+        ((IWindow)Window).Deactivated();
+        ((IWindow)Window).Stopped();
+        return 0;
+    });
+
+    public void Resume() => Platform.Ui.Run(() =>
+    {
+        ((IWindow)Window).Resumed();
+        ((IWindow)Window).Activated();
+        return 0;
+    });
+
+    /// <summary>
+    /// Waits until no running ActivityIndicator is shown, and at least long enough for the page's
+    /// short animations and delays to run; at most 30 s.
+    /// </summary>
+    public void WaitIdle()
+    {
+        var start = DateTime.UtcNow;
+        do Thread.Sleep(100);
+        while (DateTime.UtcNow - start < TimeSpan.FromMilliseconds(700)
+               || (DateTime.UtcNow - start < TimeSpan.FromSeconds(30)
+                   && Platform.Ui.Run(() => Visible(CurrentPage).OfType<ActivityIndicator>().Any(a => a.IsRunning))));
+    }
+
+    private void ShowCurrentTab()
+    {
+        var content = Shell.CurrentItem.CurrentItem.CurrentItem;
+        ((IShellContentController)content).GetOrCreateContent();
+    }
+
+    // ── Finding elements ──────────────────────────────────────────────────────
+
+    /// <summary>The visible elements of the page in order, a parent before its children.</summary>
+    private static IEnumerable<Element> Visible(Element element)
+    {
+        if (element is VisualElement { IsVisible: false }) yield break;
+        yield return element;
+        foreach (var child in Children(element))
+            foreach (var e in Visible(child))
+                yield return e;
+    }
+
+    private static IEnumerable<Element> Children(Element element) => element switch
+    {
+        Page page when page is ContentPage content => content.Content is { } c ? new[] { c } : [],
+        ContentView view => view.Content is { } c ? new[] { c } : [],
+        ScrollView scroll => scroll.Content is { } c ? new[] { c } : [],
+        Border border => border.Content is { } c ? new[] { c } : [],
+        Layout layout => layout.Children.OfType<Element>(),
+        _ => [],
+    };
+
+    /// <summary>The x:Name of each named element of the page, from its generated fields.</summary>
+    private static Dictionary<Element, string> Names(Page page) =>
+        page.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+            .Select(f => (Field: f, Value: f.GetValue(page) as Element))
+            .Where(x => x.Value is not null)
+            .GroupBy(x => x.Value!)
+            .ToDictionary(g => g.Key, g => g.First().Field.Name);
+
+    private Element? Find(string target)
+    {
+        var page = CurrentPage;
+        var named = Names(page).FirstOrDefault(n => n.Value == target).Key;
+        if (named is not null) return named;
+        return Visible(page).FirstOrDefault(e =>
+            (e is Label l && l.Text?.Trim() == target) || (e is Button b && b.Text?.Trim() == target));
+    }
+
+    private static (View Owner, TapGestureRecognizer Tap) FindTap(Element element)
+    {
+        foreach (var e in Visible(element).Concat(Ancestors(element)))
+            if (e is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is { } tap)
+                return (view, tap);
+        throw new InvalidOperationException("nothing there can be tapped");
+    }
+
+    private static IEnumerable<Element> Ancestors(Element element)
+    {
+        for (var e = element.Parent; e is not null; e = e.Parent) yield return e;
+    }
+
+    // ── The page as text ──────────────────────────────────────────────────────
+
+    public string Render() => Platform.Ui.Run(() =>
+    {
+        var page = CurrentPage;
+        var text = new StringBuilder();
+        var tabs = Shell.Items.SelectMany(i => i.Items).Select(s =>
+            s == Shell.CurrentItem.CurrentItem ? $"[{s.Title}]" : s.Title);
+        text.AppendLine("tabs: " + string.Join("  ", tabs));
+        text.AppendLine($"== {page.Title} ==");
+        Write(page, Names(page), text);
+        return text.ToString();
+    });
+
+    private static void Write(Element element, Dictionary<Element, string> names, StringBuilder text)
+    {
+        if (element is VisualElement { IsVisible: false }) return;
+        switch (element)
+        {
+            case Label label:
+                if (!string.IsNullOrEmpty(label.Text)) text.AppendLine(OneLine(label.Text));
+                return;
+            case Button button:
+                text.AppendLine($"[{OneLine(button.Text)}]");
+                return;
+            case InputView input:
+                var name = names.TryGetValue(input, out var n) ? n : input.GetType().Name;
+                var shown = string.IsNullOrEmpty(input.Text) ? $"({input.Placeholder})"
+                    : input is Entry { IsPassword: true } ? new string('•', input.Text.Length) : input.Text;
+                text.AppendLine($"{name}: {shown}");
+                return;
+            case Grid grid when grid.ColumnDefinitions.Count > 1:
+                foreach (var row in grid.Children.OfType<View>().Where(v => v.IsVisible)
+                             .GroupBy(Grid.GetRow).OrderBy(g => g.Key))
+                    text.AppendLine(string.Join(" | ", row.OrderBy(Grid.GetColumn).Select(CellText)));
+                return;
+            case CollectionView list:
+                var items = (list.ItemsSource as System.Collections.IEnumerable)?.Cast<object>().ToList() ?? [];
+                if (items.Count == 0 && list.EmptyView is Element empty) Write(empty, names, text);
+                foreach (var item in items)
+                {
+                    var row = (View)list.ItemTemplate.CreateContent();
+                    row.BindingContext = item;
+                    Write(row, names, text);
+                }
+                return;
+        }
+        foreach (var child in Children(element)) Write(child, names, text);
+    }
+
+    private static string CellText(View cell) => string.Join(" ", Visible(cell).Select(e => e switch
+    {
+        Label l => OneLine(l.Text),
+        Button b => $"[{OneLine(b.Text)}]",
+        Image { Source: UriImageSource s } => s.Uri?.ToString() ?? "",
+        _ => null,
+    }).Where(t => !string.IsNullOrEmpty(t)));
+
+    private static string OneLine(string? text) => (text ?? "").Replace("\n", " ⏎ ");
+}
