@@ -21,7 +21,7 @@ public sealed class HeadlessApp
     }
 
     /// <summary>Builds the app, opens its window, and shows the first tab.</summary>
-    public static HeadlessApp Start() => Platform.Ui.Run(() =>
+    public static HeadlessApp Start() => HeadlessPlatform.Ui.Run(() =>
     {
         var mauiApp = MauiProgram.CreateMauiApp();
         var app = (Application)mauiApp.Services.GetRequiredService<IApplication>();
@@ -34,7 +34,7 @@ public sealed class HeadlessApp
         return host;
     });
 
-    public Page CurrentPage => Platform.Ui.Run(() => Shell.CurrentPage);
+    public Page CurrentPage => HeadlessPlatform.Ui.Run(() => Shell.CurrentPage);
 
     // ── Commands ──────────────────────────────────────────────────────────────
 
@@ -60,14 +60,14 @@ public sealed class HeadlessApp
         return true;
     }
 
-    public void Tab(string route) => Platform.Ui.Run(() =>
+    public void Tab(string route) => HeadlessPlatform.Ui.Run(() =>
     {
         _ = Shell.GoToAsync("//" + route);
         ShowCurrentTab();
         return 0;
     });
 
-    public void Tap(string target) => Platform.Ui.Run(() =>
+    public void Tap(string target) => HeadlessPlatform.Ui.Run(() =>
     {
         var element = Find(target) ?? throw new ArgumentException($"nothing visible is called '{target}'");
         if (element is Button button)
@@ -82,14 +82,14 @@ public sealed class HeadlessApp
         return 0;
     });
 
-    public void Type(string name, string text) => Platform.Ui.Run(() =>
+    public void Type(string name, string text) => HeadlessPlatform.Ui.Run(() =>
     {
         var input = Find(name) as InputView ?? throw new ArgumentException($"no Entry or SearchBar '{name}'");
         input.Text = text;
         return 0;
     });
 
-    public void Search() => Platform.Ui.Run(() =>
+    public void Search() => HeadlessPlatform.Ui.Run(() =>
     {
         var bar = Visible(CurrentPage).OfType<SearchBar>().FirstOrDefault()
                   ?? throw new InvalidOperationException("no search bar is shown");
@@ -97,20 +97,20 @@ public sealed class HeadlessApp
         return 0;
     });
 
-    public void Back() => Platform.Ui.Run(() =>
+    public void Back() => HeadlessPlatform.Ui.Run(() =>
     {
         _ = Shell.Navigation.PopAsync();
         return 0;
     });
 
-    public void Sleep() => Platform.Ui.Run(() =>
+    public void Sleep() => HeadlessPlatform.Ui.Run(() =>
     {
         ((IWindow)Window).Deactivated();
         ((IWindow)Window).Stopped();
         return 0;
     });
 
-    public void Resume() => Platform.Ui.Run(() =>
+    public void Resume() => HeadlessPlatform.Ui.Run(() =>
     {
         ((IWindow)Window).Resumed();
         ((IWindow)Window).Activated();
@@ -127,7 +127,7 @@ public sealed class HeadlessApp
         do Thread.Sleep(100);
         while (DateTime.UtcNow - start < TimeSpan.FromMilliseconds(700)
                || (DateTime.UtcNow - start < TimeSpan.FromSeconds(30)
-                   && Platform.Ui.Run(() => Visible(CurrentPage).OfType<ActivityIndicator>().Any(a => a.IsRunning))));
+                   && HeadlessPlatform.Ui.Run(() => Visible(CurrentPage).OfType<ActivityIndicator>().Any(a => a.IsRunning))));
     }
 
     private void ShowCurrentTab()
@@ -190,7 +190,7 @@ public sealed class HeadlessApp
 
     // ── The page as text ──────────────────────────────────────────────────────
 
-    public string Render() => Platform.Ui.Run(() =>
+    public string Render() => HeadlessPlatform.Ui.Run(() =>
     {
         var page = CurrentPage;
         var text = new StringBuilder();

@@ -102,12 +102,12 @@ public sealed class WindowHandler : ElementHandler<IElement, object>
     protected override object CreatePlatformElement() => new();
 }
 
-public static class Platform
+public static class HeadlessPlatform
 {
     public static readonly UiThread Ui = new();
     public static readonly MemoryPreferences Preferences = new();
 
-    static Platform()
+    static HeadlessPlatform()
     {
         DispatcherProvider.SetCurrent(Ui);
         typeof(Microsoft.Maui.Storage.Preferences)
