@@ -2,7 +2,7 @@
 // on its pages the way a person does. No logic of the app is repeated here.
 using System.Reflection;
 using System.Text;
-using Microsoft.Maui.Controls.Shapes;
+using Microsoft.Maui.Animations;
 
 namespace BelvaRo.Host;
 
@@ -118,16 +118,18 @@ public sealed class HeadlessApp
     });
 
     /// <summary>
-    /// Waits until no running ActivityIndicator is shown, and at least long enough for the page's
-    /// short animations and delays to run; at most 30 s.
+    /// Waits until no running ActivityIndicator is shown and no animation runs, and at least long
+    /// enough for the page's short delays to run; at most 30 s.
     /// </summary>
     public void WaitIdle()
     {
+        var animations = Window.Handler!.MauiContext!.Services.GetRequiredService<IAnimationManager>();
         var start = DateTime.UtcNow;
         do Thread.Sleep(100);
         while (DateTime.UtcNow - start < TimeSpan.FromMilliseconds(700)
                || (DateTime.UtcNow - start < TimeSpan.FromSeconds(30)
-                   && HeadlessPlatform.Ui.Run(() => Visible(CurrentPage).OfType<ActivityIndicator>().Any(a => a.IsRunning))));
+                   && HeadlessPlatform.Ui.Run(() => animations.Ticker.IsRunning
+                       || Visible(CurrentPage).OfType<ActivityIndicator>().Any(a => a.IsRunning))));
     }
 
     private void ShowCurrentTab()

@@ -68,6 +68,14 @@ public class AppTests
         return app;
     }
 
+    /// <summary>Whether the condition holds within the time, for work that the app does in the background.</summary>
+    private static bool Within(double seconds, Func<bool> condition)
+    {
+        var until = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition() && DateTime.UtcNow < until) Thread.Sleep(20);
+        return condition();
+    }
+
     [Fact]
     public void Start_AppliesSavedSettings_OpensBothTabs_AndPopsThePreviousCrashOnce()
     {
@@ -136,8 +144,7 @@ public class AppTests
 
         app.Type("SearchBar", "lid");
         Assert.Contains("Crate side", app.Render());
-        app.WaitIdle();
-        Assert.DoesNotContain("Crate side", app.Render());
+        Assert.True(Within(5, () => !app.Render().Contains("Crate side")));
         Assert.Contains("1 نتيجة", app.Render());
 
         app.Execute("type SearchBar");
@@ -146,8 +153,8 @@ public class AppTests
 
         app.Type("SearchBar", "k3b");
         app.Search();
-        Thread.Sleep(250);
-        Assert.DoesNotContain("Crate lid", app.Render());
+        // Well before the typing delay of 500 ms would filter.
+        Assert.True(Within(0.4, () => !app.Render().Contains("Crate lid")));
 
         app.Execute("tap FabContainer");
         var text = app.Render();
@@ -215,14 +222,13 @@ public class AppTests
         var shared = await manager.GetConnectionAsync();
 
         app.Execute("sleep");
-        Assert.Equal(System.Data.ConnectionState.Closed, shared.State);
+        Assert.True(Within(5, () => shared.State == System.Data.ConnectionState.Closed));
 
         app.Execute("resume");
         // Read without asking for it, since asking would open the connection by itself.
-        var reopened = (MySqlConnection?)typeof(ConnectionManager)
-            .GetField("_conn", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-            .GetValue(manager);
-        Assert.Equal(System.Data.ConnectionState.Open, reopened?.State);
+        var field = typeof(ConnectionManager).GetField("_conn",
+            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        Assert.True(Within(5, () => (field.GetValue(manager) as MySqlConnection)?.State == System.Data.ConnectionState.Open));
     }
 
     [Fact]
