@@ -143,6 +143,7 @@ public class AppTests
         Assert.Contains("SearchBar: (", app.Render());
 
         app.Type("SearchBar", "lid");
+        Thread.Sleep(200);
         Assert.Contains("Crate side", app.Render());
         Assert.True(Within(5, () => !app.Render().Contains("Crate side")));
         Assert.Contains("1 نتيجة", app.Render());
