@@ -9,14 +9,12 @@ namespace BelvaRo.Host;
 public sealed class HeadlessApp
 {
     public MauiApp MauiApp { get; }
-    public Application App { get; }
     public Window Window { get; }
     public Shell Shell => (Shell)Window.Page!;
 
-    private HeadlessApp(MauiApp mauiApp, Application app, Window window)
+    private HeadlessApp(MauiApp mauiApp, Window window)
     {
         MauiApp = mauiApp;
-        App = app;
         Window = window;
     }
 
@@ -24,12 +22,11 @@ public sealed class HeadlessApp
     public static HeadlessApp Start() => HeadlessPlatform.Ui.Run(() =>
     {
         var mauiApp = MauiProgram.CreateMauiApp();
-        var app = (Application)mauiApp.Services.GetRequiredService<IApplication>();
-        var window = (Window)((IApplication)app).CreateWindow(null);
+        var window = (Window)mauiApp.Services.GetRequiredService<IApplication>().CreateWindow(null);
         window.Handler = new WindowHandler(new MauiContext(mauiApp.Services));
         ((IWindow)window).Created();
         ((IWindow)window).Activated();
-        var host = new HeadlessApp(mauiApp, app, window);
+        var host = new HeadlessApp(mauiApp, window);
         host.ShowCurrentTab();
         return host;
     });
@@ -41,14 +38,15 @@ public sealed class HeadlessApp
     /// <summary>Runs one command line; false for an unknown command.</summary>
     public bool Execute(string line)
     {
-        var parts = line.Trim().Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
-        if (parts.Length == 0) return true;
-        var arg = line.Trim().Length > parts[0].Length ? line.Trim()[parts[0].Length..].Trim() : "";
-        switch (parts[0])
+        var command = line.Trim();
+        var verb = command.Split(' ')[0];
+        var rest = command[verb.Length..].Trim();
+        var nameAndText = rest.Split(' ', 2);
+        switch (verb)
         {
-            case "tab": Tab(arg); break;
-            case "tap": Tap(arg); break;
-            case "type": Type(parts.Length > 1 ? parts[1] : "", parts.Length > 2 ? parts[2] : ""); break;
+            case "tab": Tab(rest); break;
+            case "tap": Tap(rest); break;
+            case "type": Type(nameAndText[0], nameAndText.Length > 1 ? nameAndText[1] : ""); break;
             case "search": Search(); break;
             case "back": Back(); break;
             case "sleep": Sleep(); break;
@@ -62,6 +60,8 @@ public sealed class HeadlessApp
 
     public void Tab(string route) => HeadlessPlatform.Ui.Run(() =>
     {
+        if (!Shell.Items.SelectMany(i => i.Items).SelectMany(s => s.Items).Any(c => c.Route == route))
+            throw new ArgumentException($"no tab '{route}'");
         _ = Shell.GoToAsync("//" + route);
         ShowCurrentTab();
         return 0;
@@ -152,10 +152,9 @@ public sealed class HeadlessApp
 
     private static IEnumerable<Element> Children(Element element) => element switch
     {
-        Page page when page is ContentPage content => content.Content is { } c ? new[] { c } : [],
+        ContentPage page => page.Content is { } c ? new[] { c } : [],
         ContentView view => view.Content is { } c ? new[] { c } : [],
         ScrollView scroll => scroll.Content is { } c ? new[] { c } : [],
-        Border border => border.Content is { } c ? new[] { c } : [],
         Layout layout => layout.Children.OfType<Element>(),
         _ => [],
     };
