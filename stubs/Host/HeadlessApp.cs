@@ -64,7 +64,6 @@ public sealed class HeadlessApp
             throw new ArgumentException($"no tab '{route}'");
         _ = Shell.GoToAsync("//" + route);
         ShowCurrentTab();
-        return 0;
     });
 
     public void Tap(string target) => HeadlessPlatform.Ui.Run(() =>
@@ -73,20 +72,18 @@ public sealed class HeadlessApp
         if (element is Button button)
         {
             ((IButtonController)button).SendClicked();
-            return 0;
+            return;
         }
         var (owner, tap) = FindTap(element);
         typeof(TapGestureRecognizer)
             .GetMethod("SendTapped", BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(tap, new object?[] { owner, null });
-        return 0;
     });
 
     public void Type(string name, string text) => HeadlessPlatform.Ui.Run(() =>
     {
         var input = Find(name) as InputView ?? throw new ArgumentException($"no Entry or SearchBar '{name}'");
         input.Text = text;
-        return 0;
     });
 
     public void Search() => HeadlessPlatform.Ui.Run(() =>
@@ -94,27 +91,23 @@ public sealed class HeadlessApp
         var bar = Visible(CurrentPage).OfType<SearchBar>().FirstOrDefault()
                   ?? throw new InvalidOperationException("no search bar is shown");
         ((ISearchBarController)bar).OnSearchButtonPressed();
-        return 0;
     });
 
     public void Back() => HeadlessPlatform.Ui.Run(() =>
     {
         _ = Shell.Navigation.PopAsync();
-        return 0;
     });
 
     public void Sleep() => HeadlessPlatform.Ui.Run(() =>
     {
         ((IWindow)Window).Deactivated();
         ((IWindow)Window).Stopped();
-        return 0;
     });
 
     public void Resume() => HeadlessPlatform.Ui.Run(() =>
     {
         ((IWindow)Window).Resumed();
         ((IWindow)Window).Activated();
-        return 0;
     });
 
     /// <summary>

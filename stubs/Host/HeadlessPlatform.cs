@@ -55,7 +55,9 @@ public sealed class UiThread : SynchronizationContext, IDispatcher, IDispatcherP
 
     public override void Post(SendOrPostCallback d, object? state) => Dispatch(() => d(state));
 
-    public override void Send(SendOrPostCallback d, object? state) => Run(() => { d(state); return 0; });
+    public override void Send(SendOrPostCallback d, object? state) => Run(() => d(state));
+
+    public void Run(Action action) => Run(() => { action(); return 0; });
 
     /// <summary>Runs the function on the UI thread and waits for its result.</summary>
     public T Run<T>(Func<T> func)
