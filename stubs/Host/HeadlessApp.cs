@@ -77,7 +77,7 @@ public sealed class HeadlessApp
         var (owner, tap) = FindTap(element);
         typeof(TapGestureRecognizer)
             .GetMethod("SendTapped", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(tap, new object?[] { owner, null });
+            .CreateDelegate<Action<View, Func<IElement?, Point?>?>>(tap)(owner, null);
     });
 
     public void Type(string name, string text) => HeadlessPlatform.Ui.Run(() =>

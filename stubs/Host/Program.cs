@@ -1,6 +1,5 @@
 // Stand-in for the phone: starts BelvaRo headless and reads commands from standard input, one a
 // line, printing the current page after each (see README).
-using System.Reflection;
 using BelvaRo.Host;
 
 var app = HeadlessApp.Start();
@@ -22,7 +21,7 @@ while ((line = Console.ReadLine()) is not null)
     }
     catch (Exception ex)
     {
-        Console.WriteLine($"! {(ex is TargetInvocationException { InnerException: { } inner } ? inner.Message : ex.Message)}");
+        Console.WriteLine($"! {ex.Message}");
         continue;
     }
     Console.Write(app.Render());
