@@ -167,10 +167,12 @@ public partial class ReportPage : ContentPage
                 // exactly FieldCount entries.
                 if (reader.IsDBNull(i)) { row.Add("—"); continue; }
                 var raw = reader.GetValue(i).ToString() ?? "";
-                // Values longer than one character that start with "0" are kept verbatim, so codes
-                // such as "007" keep their leading zeros instead of being parsed as the number 7.
-                // A lone "0" still falls through to number formatting.
-                if (raw.Length > 1 && raw.StartsWith("0"))
+                // The first column, the item id that a tapped row hands to the detail page, is kept
+                // verbatim, so an id such as "1000" is not shown or looked up as "1,000". So are
+                // values longer than one character that start with "0", so codes such as "007" keep
+                // their leading zeros instead of being parsed as the number 7. A lone "0" still
+                // falls through to number formatting.
+                if (i == 0 || raw.Length > 1 && raw.StartsWith("0"))
                     row.Add(raw);
                 else if (decimal.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out var num))
                     row.Add(num == Math.Floor(num) ? num.ToString("N0") : num.ToString("N2").TrimEnd('0').TrimEnd('.'));

@@ -28,16 +28,16 @@ public class AppTests
         using var cmd = new MySqlCommand("""
             DELETE FROM items; DELETE FROM invoicesdet; DELETE FROM ordersdet;
             INSERT INTO items VALUES
-                ('007', 'Bolt', '111', NULL, 'a_al', NULL, NULL),
+                ('007', '0815', '111', NULL, 'a_al', NULL, NULL),
                 ('A2', 'Nut', '222', NULL, 'a_al', NULL, NULL),
                 ('A3', NULL, '333', NULL, 'a_al', NULL, NULL),
                 ('A4', 'Washer', '444', NULL, 'a_al', NULL, NULL),
                 ('A5', 'Screw', '555', NULL, 'a_al', NULL, NULL),
                 ('C1', 'Box', 'X$$$1', NULL, 'c_cont', NULL, NULL),
                 ('K1', 'Small box', 'K1BC', 'C1', 'part', 3, 2.5),
-                ('C2', 'Crate', 'Y', NULL, 'c_cont', NULL, NULL),
-                ('K2', 'Crate lid', 'B1█B2', 'C2', 'part', 1, 2),
-                ('K3', 'Crate side', 'K3BC', 'C2', 'part', 1, 1);
+                ('2000', 'Crate', 'Y', NULL, 'c_cont', NULL, NULL),
+                ('K2', 'Crate lid', 'B1█B2', '2000', 'part', 1, 2),
+                ('K3', 'Crate side', 'K3BC', '2000', 'part', 1, 1);
             INSERT INTO invoicesdet VALUES
                 ('007', 5), ('007', 2.5), ('A2', 0.05), ('A3', 3), ('A4', 0.1), ('A5', 1234),
                 ('K1', 4), ('K2', 10), ('K3', 1.5);
@@ -98,13 +98,14 @@ public class AppTests
         app.Execute("tap RunButton");
 
         var text = app.Render();
-        // Table 1 by quantity: 0.05 and 0.1 are cut, the code 007 keeps its zeros, NULL is a dash.
-        Assert.Contains("A5 | Screw | 1,234\n007 | Bolt | 7.5\nA3 | — | 3\n٢", text);
+        // Table 1 by quantity: 0.05 and 0.1 are cut, the codes 007 and 0815 keep their zeros, NULL is a dash.
+        Assert.Contains("A5 | Screw | 1,234\n007 | 0815 | 7.5\nA3 | — | 3\n٢", text);
         Assert.DoesNotContain("Nut", text);
         Assert.DoesNotContain("Washer", text);
-        // Table 2 holds the $$$ container (4 × 2.5 × 3), table 3 the other (10 × 2 × 1 + 1.5 × 1 × 1).
+        // Table 2 holds the $$$ container (4 × 2.5 × 3), table 3 the other (10 × 2 × 1 + 1.5 × 1 × 1),
+        // whose id 2000 is shown, and handed to its detail page, as it is.
         Assert.Contains("[تحتوي $$$]\nرقم الصنف | اسم الصنف | المجموع\nC1 | Box | 30\n", text);
-        Assert.Contains("[بدون $$$]\nرقم الصنف | اسم الصنف | المجموع\nC2 | Crate | 21.5\n", text);
+        Assert.Contains("[بدون $$$]\nرقم الصنف | اسم الصنف | المجموع\n2000 | Crate | 21.5\n", text);
         Assert.Contains("جدول ١: 3  |  جدول ٢: 1  |  جدول ٣: 1", text);
     }
 
