@@ -148,8 +148,7 @@ public partial class ReportPage : ContentPage
         var columns = new List<string>();
         var rows    = new List<List<string>>();
 
-        var cs = AppSettings.MySqlConnectionString;
-        await using var conn = new MySqlConnection(cs);
+        await using var conn = new MySqlConnection(AppSettings.MySqlConnectionString);
         await conn.OpenAsync();
 
         await using var cmd    = new MySqlCommand(sql, conn);
